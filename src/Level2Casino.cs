@@ -260,12 +260,12 @@ namespace Level2Casino
             (int)s.Phase >= 0 && (int)s.Phase <= 3 && s.LayoutRevision == Level2FloorPlan.LayoutVersion && s.UnlockDay >= 0 && s.Revision >= 0 &&
             ((int)s.Phase == 0 ? !s.CoinWon && s.UnlockDay == 0 : s.UnlockDay > 0) && (!s.BonusInFlight || (s.Phase == CasinoPhase.Active && s.CoinWon)); }
         /// <summary>
-        /// The phases only move forward: Natural to Pending to Active to Completed. Each step
+        /// The phases only move forward: Original to Pending to Active to Completed. Each step
         /// refuses invalid state or the wrong starting phase, and refuses a Revision already at
         /// long.MaxValue so the increment cannot overflow.
         /// </summary>
         internal static bool Unlock(CasinoState s, bool coinWon, int day)
-        { if (!Valid(s) || s.Phase != CasinoPhase.Natural || day < 1 || s.Revision == long.MaxValue) return false; s.Phase = CasinoPhase.Pending; s.CoinWon = coinWon; s.UnlockDay = day; s.Revision++; return true; }
+        { if (!Valid(s) || s.Phase != CasinoPhase.Original || day < 1 || s.Revision == long.MaxValue) return false; s.Phase = CasinoPhase.Pending; s.CoinWon = coinWon; s.UnlockDay = day; s.Revision++; return true; }
         internal static bool Activate(CasinoState s) { if (!Valid(s) || s.Phase != CasinoPhase.Pending || s.Revision == long.MaxValue) return false; s.Phase = CasinoPhase.Active; s.Revision++; return true; }
         /// <summary>
         /// Completion is refused while a bonus payment is still in flight.
@@ -291,7 +291,7 @@ namespace Level2Casino
         internal static string Key(CasinoState state, bool matching)
         {
             if (!matching || !CasinoPolicy.Valid(state)) return "";
-            return state.Phase == CasinoPhase.Natural ? "native" : Level2Store.Hash("level2:" + state.SaveKey + ":" + state.RunId + ":" + state.UnlockDay.ToString(CultureInfo.InvariantCulture));
+            return state.Phase == CasinoPhase.Original ? "native" : Level2Store.Hash("level2:" + state.SaveKey + ":" + state.RunId + ":" + state.UnlockDay.ToString(CultureInfo.InvariantCulture));
         }
     }
 

@@ -61,9 +61,9 @@ namespace Level2Casino {
             int storyQuotaCount,
             long[] floorThresholds) {
             ValidatePhase(phase);
-            // Only the Story phase with migration requested is rebuilt; otherwise the input comes
+            // Only the Original phase with migration requested is rebuilt; otherwise the input comes
             // back unchanged.
-            if (phase != CasinoPhase.Story || !migrateLegacySchedule)
+            if (phase != CasinoPhase.Original || !migrateLegacySchedule)
                 return new StorySchedule(successfulQuota, currentFloor, requiredNext,
                     false);
             if (storyQuotaCount < 1)
@@ -101,7 +101,7 @@ namespace Level2Casino {
         }
 
         private static void ValidatePhase(CasinoPhase phase) {
-            if (phase < CasinoPhase.Story || phase > CasinoPhase.Completed) throw new ArgumentOutOfRangeException("phase");
+            if (phase < CasinoPhase.Original || phase > CasinoPhase.Completed) throw new ArgumentOutOfRangeException("phase");
         }
     }
 }
