@@ -46,6 +46,23 @@ namespace Level2Casino.Tests
             return false;
         }
 
+        internal static string Key { get { return Level2Store.Hash(StandInHost.SaveName + ":" + StandInHost.Seed); } }
+        internal static string RunId { get { return Level2StoryPolicy.ResolveRunId("", 0, 0, StandInHost.Seed, 0); } }
+        internal static Level2Store Store { get { return new Level2Store(Path.Combine(Root, "BepInEx", "config", "Level2Casino", "checkpoints")); } }
+        internal static CasinoState State { get { return Get<CasinoState>(Plugin.Instance, "state"); } }
+
+        /// <summary>
+        /// Beats the boss as the game does: the win scene in its cutscene state, then the success
+        /// cutscene (0 coin flip won, 2 debt paid), then five seconds of frames.
+        /// </summary>
+        internal static void WinBoss(int cutscene)
+        {
+            GameManager.Instance.ServerSetScene(GameState.CUTSCENE);
+            Run(1);
+            GameManager.Instance.ServerSetCutscene(cutscene);
+            Run(50);
+        }
+
         internal static bool Logged(string text) { lock (ManualLogSource.Entries) return ManualLogSource.Entries.Any(line => line.Contains(text)); }
 
         /// <summary>
