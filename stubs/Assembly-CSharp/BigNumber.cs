@@ -42,8 +42,12 @@ public struct BigNumber
     public static BigNumber operator -(BigNumber a, BigNumber b) { return a + -b; }
     public static BigNumber operator *(BigNumber a, double factor) { return Normalize(a.Mantissa * factor, a.Exponent); }
 
-    private static int Compare(BigNumber a, BigNumber b)
+    /// <summary>
+    /// Null when either side is not a number, so that every ordering is false, as for double.
+    /// </summary>
+    private static int? Compare(BigNumber a, BigNumber b)
     {
+        if (double.IsNaN(a.Mantissa) || double.IsNaN(b.Mantissa)) return null;
         BigNumber difference = a - b;
         if (difference.Mantissa == 0) return 0;
         long top = Math.Max(a.Mantissa == 0 ? long.MinValue : a.Exponent, b.Mantissa == 0 ? long.MinValue : b.Exponent);
@@ -51,7 +55,7 @@ public struct BigNumber
         return Math.Sign(difference.Mantissa);
     }
     public static bool operator ==(BigNumber a, BigNumber b) { return Compare(a, b) == 0; }
-    public static bool operator !=(BigNumber a, BigNumber b) { return Compare(a, b) != 0; }
+    public static bool operator !=(BigNumber a, BigNumber b) { return !(a == b); }
     public static bool operator <(BigNumber a, BigNumber b) { return Compare(a, b) < 0; }
     public static bool operator >(BigNumber a, BigNumber b) { return Compare(a, b) > 0; }
     public static bool operator <=(BigNumber a, BigNumber b) { return Compare(a, b) <= 0; }

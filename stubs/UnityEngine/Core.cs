@@ -96,11 +96,10 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (activeSelfValue == value) return;
-            bool before = activeInHierarchy;
+            var before = GetComponentsInChildren<Behaviour>(true).Where(b => b.isActiveAndEnabled).ToList();
             activeSelfValue = value;
-            if (before != activeInHierarchy)
-                foreach (Behaviour behaviour in GetComponentsInChildren<Behaviour>(true))
-                    if (behaviour.enabled && behaviour.gameObject.activeSelf) behaviour.Send(value ? "OnEnable" : "OnDisable");
+            foreach (Behaviour behaviour in GetComponentsInChildren<Behaviour>(true))
+                if (before.Contains(behaviour) != behaviour.isActiveAndEnabled) behaviour.Send(value ? "OnEnable" : "OnDisable");
         }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
