@@ -69,6 +69,17 @@ namespace Level2Casino.Tests
             Assert.Equal(new[] { 2 }, GameManager.Instance.PlayedCutscenes);
         }
 
+        [Fact]
+        public void ASavedUnlockResumesFromHome()
+        {
+            Fixture.Start();
+            Fixture.Store.Save(new CasinoState { SaveKey = Fixture.Key, RunId = Fixture.RunId, Phase = CasinoPhase.Pending, UnlockDay = 4 });
+            Fixture.Run(50);
+            Assert.Equal("CasinoScene", SceneManager.GetActiveScene().name);
+            Assert.True(Plugin.Instance.ActiveLevel2);
+            Assert.Equal("500", Saved.GetMoney().ToString());
+        }
+
         private static string Board(string anchor)
         {
             var zone = SceneManager.GetActiveScene().GetRootGameObjects().Single(go => go.name == anchor);
