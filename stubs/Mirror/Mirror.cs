@@ -113,10 +113,7 @@ namespace Mirror
 
     public sealed class NetworkIdentity : MonoBehaviour { }
 
-    public class NetworkBehaviour : MonoBehaviour
-    {
-        public bool isServer { get { return NetworkServer.active; } }
-    }
+    public class NetworkBehaviour : MonoBehaviour { }
 
     public static class NetworkServer
     {

@@ -35,10 +35,8 @@ namespace UnityEngine
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object value) { return value != null; }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && !alive; }
         public override int GetHashCode() { return id; }
-        public int GetInstanceID() { return id; }
 
         /// <summary>
         /// Marks the object for destruction at the end of the current frame.
@@ -169,7 +167,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return transform.Children<T>(includeInactive); }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         internal Transform parentValue;
@@ -180,8 +178,6 @@ namespace UnityEngine
         public Transform parent { get { return parentValue; } set { SetParent(value, true); } }
         public Transform root { get { return parentValue == null ? this : parentValue.root; } }
         public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
-        public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 
         /// <summary>
         /// Positions are kept local whatever worldPositionStays says; there is no world space
@@ -305,13 +301,9 @@ namespace UnityEngine
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         private static readonly List<Object> destroyQueue = new List<Object>();
-        /// <summary>
-        /// Exceptions that Unity would have logged from a message or coroutine.
-        /// </summary>
-        public static readonly List<Exception> Exceptions = new List<Exception>();
 
         internal static void Pending(Object value) { if (!destroyQueue.Contains(value)) destroyQueue.Add(value); }
-        internal static void LogException(Exception exception) { Exceptions.Add(exception); Console.Error.WriteLine(exception); }
+        internal static void LogException(Exception exception) { Console.Error.WriteLine(exception); }
 
         /// <summary>
         /// One frame: time advances by step, then Update on every live behaviour, the coroutines,
@@ -319,7 +311,7 @@ namespace UnityEngine
         /// </summary>
         public static void Frame(float step = 1f / 60f)
         {
-            Time.unscaledTime += step; Time.deltaTime = step; Time.frameCount++;
+            Time.unscaledTime += step; Time.frameCount++;
             Send("Update");
             foreach (Coroutine coroutine in Coroutines.ToArray()) coroutine.Step();
             Coroutines.RemoveAll(c => c.done);
@@ -377,8 +369,8 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToArray()) if (go != null && go.transform.parent == null) DestroyNow(go);
-            Objects.Clear(); Coroutines.Clear(); destroyQueue.Clear(); Exceptions.Clear();
-            Time.unscaledTime = 0; Time.deltaTime = 0; Time.frameCount = 0;
+            Objects.Clear(); Coroutines.Clear(); destroyQueue.Clear();
+            Time.unscaledTime = 0; Time.frameCount = 0;
             Screen.width = 1920; Screen.height = 1080; Screen.safeArea = new Rect(0, 0, 1920, 1080);
             Resources.Clear();
             SceneManager.Clear();

@@ -48,12 +48,9 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { values[name] = value; }
         public Color GetColor(string name) { object v; return values.TryGetValue(name, out v) ? (Color)v : default(Color); }
         public void SetFloat(string name, float value) { values[name] = value; }
-        public float GetFloat(string name) { object v; return values.TryGetValue(name, out v) ? (float)v : 0f; }
         public void SetTexture(string name, Texture value) { values[name] = value; }
-        public Texture GetTexture(string name) { object v; return values.TryGetValue(name, out v) ? v as Texture : null; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
     }
 
     public sealed class MaterialPropertyBlock
@@ -106,9 +103,8 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public int[] triangles { get; set; } = new int[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector3[] normals { get; private set; } = new Vector3[0];
         public void RecalculateBounds() { }
-        public void RecalculateNormals() { normals = vertices.Select(v => new Vector3(0, 0, -1)).ToArray(); }
+        public void RecalculateNormals() { }
         public void RecalculateTangents() { }
     }
 
@@ -137,11 +133,6 @@ namespace UnityEngine
             if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             pixels = (Color[])colors.Clone();
-        }
-        public Color[] GetPixels()
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            return (Color[])pixels.Clone();
         }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }

@@ -27,7 +27,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
         public static Vector3 up { get { return new Vector3(0, 1, 0); } }
-        public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
         public static bool operator ==(Vector3 a, Vector3 b) { return a.x == b.x && a.y == b.y && a.z == b.z; }
         public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
@@ -124,7 +123,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
