@@ -82,7 +82,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return activeSelfValue; } }
         public bool activeInHierarchy { get { return activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public Scene scene { get { return new Scene(transform.root.gameObject.sceneHandle); } }
@@ -278,6 +277,7 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly IEnumerator routine;
+        internal readonly int startFrame = Time.frameCount;
         internal bool done;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
         /// <summary>
@@ -306,14 +306,15 @@ namespace UnityEngine
         internal static void LogException(Exception exception) { Console.Error.WriteLine(exception); }
 
         /// <summary>
-        /// One frame: time advances by step, then Update on every live behaviour, the coroutines,
-        /// LateUpdate, and the objects destroyed during the frame.
+        /// One frame: time advances by step, then Update on every live behaviour, the coroutines
+        /// (those started this frame wait for the next), LateUpdate, and the objects destroyed
+        /// during the frame.
         /// </summary>
         public static void Frame(float step = 1f / 60f)
         {
             Time.unscaledTime += step; Time.frameCount++;
             Send("Update");
-            foreach (Coroutine coroutine in Coroutines.ToArray()) coroutine.Step();
+            foreach (Coroutine coroutine in Coroutines.ToArray()) if (coroutine.startFrame != Time.frameCount) coroutine.Step();
             Coroutines.RemoveAll(c => c.done);
             Send("LateUpdate");
             DestroyPending();
