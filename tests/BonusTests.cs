@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
@@ -60,7 +59,7 @@ namespace Level2Casino.Tests
 
             Credit(200, host);
             SaveManager.Instance.SaveGame();
-            Assert.Equal("1399", JsonUtility.FromJson<SaveData>(File.ReadAllText(Path.Combine(Fixture.Root, "Saves", "slot.json"))).GetMoney().ToString());
+            Assert.Equal("1399", Fixture.Saved.GetMoney().ToString());
         }
 
         [Fact]

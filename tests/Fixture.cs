@@ -49,6 +49,8 @@ namespace Level2Casino.Tests
         internal static string Key { get { return Level2Store.Hash(StandInHost.SaveName + ":" + StandInHost.Seed); } }
         internal static string RunId { get { return Level2StoryPolicy.ResolveRunId("", 0, 0, StandInHost.Seed, 0); } }
         internal static Level2Store Store { get { return new Level2Store(Path.Combine(Root, "BepInEx", "config", "Level2Casino", "checkpoints")); } }
+        internal static string SlotFile { get { return Path.Combine(Root, "Saves", StandInHost.SaveName + ".json"); } }
+        internal static SaveData Saved { get { return JsonUtility.FromJson<SaveData>(File.ReadAllText(SlotFile)); } }
         internal static CasinoState State { get { return Get<CasinoState>(Plugin.Instance, "state"); } }
 
         /// <summary>

@@ -14,8 +14,6 @@ namespace Level2Casino.Tests
 {
     public class ProgressionTests
     {
-        private static SaveData Saved { get { return JsonUtility.FromJson<SaveData>(File.ReadAllText(Path.Combine(Fixture.Root, "Saves", "slot.json"))); } }
-
         /// <summary>
         /// A crew that has played ten days, beaten the story's six quotas and holds 2000.
         /// </summary>
@@ -38,7 +36,7 @@ namespace Level2Casino.Tests
             Assert.Equal("CasinoScene", SceneManager.GetActiveScene().name);
             Assert.True(plugin.ActiveLevel2 && plugin.CoinWon);
             Assert.Equal(11, Fixture.State.UnlockDay);
-            SaveData saved = Saved;
+            SaveData saved = Fixture.Saved;
             Assert.Equal(new long[] { 0, 0, 3, 10, 1 }, new long[] { saved.successfulQuota, saved.currentFloor, saved.daysLeft, saved.daysPassed, saved.requiredQuotaToNextFloor });
             Assert.Equal("2500", saved.GetCurrentQuota().ToString());
             Assert.Equal("2000", saved.GetMoney().ToString());
@@ -54,8 +52,8 @@ namespace Level2Casino.Tests
             Fixture.WinBoss(2);
             Assert.True(plugin.ActiveLevel2);
             Assert.False(plugin.CoinWon);
-            Assert.Equal("500", Saved.GetMoney().ToString());
-            Assert.Equal("2500", Saved.GetCurrentQuota().ToString());
+            Assert.Equal("500", Fixture.Saved.GetMoney().ToString());
+            Assert.Equal("2500", Fixture.Saved.GetCurrentQuota().ToString());
         }
 
         [Fact]
@@ -77,7 +75,7 @@ namespace Level2Casino.Tests
             Fixture.Run(50);
             Assert.Equal("CasinoScene", SceneManager.GetActiveScene().name);
             Assert.True(Plugin.Instance.ActiveLevel2);
-            Assert.Equal("500", Saved.GetMoney().ToString());
+            Assert.Equal("500", Fixture.Saved.GetMoney().ToString());
         }
 
         private static string Board(string anchor)
@@ -116,7 +114,7 @@ namespace Level2Casino.Tests
             Assert.False(plugin.Level2Unlocked);
 
             NetworkServer.RemoveConnection(1);
-            File.Delete(Path.Combine(Fixture.Root, "Saves", "slot.json"));
+            File.Delete(Fixture.SlotFile);
             Fixture.Run(5);
             Assert.Equal("LEVEL 2 CASINO transition is held: The native save file is missing; continuation cannot preserve recovery data.", plugin.Status);
             Assert.True(plugin.Level2Unlocked);

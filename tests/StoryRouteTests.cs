@@ -20,11 +20,10 @@ namespace Level2Casino.Tests
         {
             Fixture.Start();
             Fixture.Run();
-            string slot = Path.Combine(Fixture.Root, "Saves", "slot.json");
-            var data = JsonUtility.FromJson<SaveData>(File.ReadAllText(slot));
+            SaveData data = Fixture.Saved;
             data.rules.endlessMode = true;
             data.successfulQuota = 8;
-            File.WriteAllText(slot, JsonUtility.ToJson(data));
+            File.WriteAllText(Fixture.SlotFile, JsonUtility.ToJson(data));
             SaveManager.Instance.LoadGame();
             Fixture.Run();
             SaveManager.Instance.SaveGame();
@@ -34,7 +33,7 @@ namespace Level2Casino.Tests
             Assert.False(manager.EndlessMode);
             Assert.Equal(new[] { 6, 4 }, new[] { manager.successfulQuota, manager.currentFloor });
             Assert.Equal(long.MaxValue, manager.requiredQuotaToNextFloor);
-            Assert.False(JsonUtility.FromJson<SaveData>(File.ReadAllText(slot)).rules.endlessMode);
+            Assert.False(Fixture.Saved.rules.endlessMode);
             Assert.Single(Directory.GetFiles(Backups));
             Assert.Contains("\"endlessMode\":true", File.ReadAllText(Directory.GetFiles(Backups)[0]));
             Assert.True(Fixture.Logged("Story route enforced before the first boss"));

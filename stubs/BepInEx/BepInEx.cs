@@ -37,7 +37,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
-        public string Location { get; set; }
     }
 
     public static class Paths
@@ -80,7 +79,7 @@ namespace BepInEx.Bootstrap
                 ManagerObject = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
             }
-            var info = new PluginInfo { Metadata = metadata, Location = pluginType.Assembly.Location };
+            var info = new PluginInfo { Metadata = metadata };
             PluginInfos[metadata.GUID] = info;
             info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(pluginType);
             return info.Instance;
