@@ -279,14 +279,16 @@ namespace Level2Casino
         /// <summary>
         /// All queued bonuses must be paid first. Credits left after FlushCredits mean it returned
         /// early, for example because the bank singleton was missing, and completion then throws.
+        /// A failed payment latches the fault, as in LateUpdate; a recorded completion clears the
+        /// hold message.
         /// </summary>
         internal void CompleteLevel2()
         {
-            FlushCredits();
+            try { FlushCredits(); } catch { bonusFault = true; throw; }
             if (credits.Count != 0) throw new InvalidOperationException("Earned LEVEL 2 cash bonuses are still waiting for the native bank.");
             var snapshot = CloneState();
             if (!MatchingState || !CasinoPolicy.Complete(state)) throw new InvalidOperationException("LEVEL 2 completion could not be recorded.");
-            try { store.Save(state); credits.Clear(); network.Broadcast(); }
+            try { store.Save(state); credits.Clear(); hold = ""; network.Broadcast(); }
             catch { state = snapshot; throw; }
         }
         /// <summary>
@@ -403,9 +405,11 @@ namespace Level2Casino
                     BigNumber remaining = Level2CashMath.Payable(money.balance, item.Value);
                     if (remaining <= BigNumber.Zero) continue;
                     BigNumber before = money.balance;
-                    // Credits go through as ChangeType.Cheat, and success also requires the
-                    // balance to actually rise. A throw here leaves BonusInFlight saved as true.
-                    if (!money.TryChangeBalance(remaining, actor, ChangeType.Cheat) || money.balance <= before)
+                    // Credits go through as ChangeType.Cheat, and success also requires the raw
+                    // balance to actually rise, the same raw test that Payable applied. A throw here
+                    // leaves BonusInFlight saved as true.
+                    if (!money.TryChangeBalance(remaining, actor, ChangeType.Cheat) || money.balance < before
+                        || Level2CashMath.RawEqual(money.balance, before))
                         throw new InvalidOperationException("The native shared bank rejected its Level 2 bonus credit.");
                 }
                 // Reached only when every payment succeeded; this second checkpoint clears the

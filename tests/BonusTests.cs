@@ -121,6 +121,30 @@ namespace Level2Casino.Tests
         }
 
         [Fact]
+        public void ARejectedPayoutAtTheFinalWinLatchesTheFault()
+        {
+            PlayerProfile host = Level2(bank: nameof(Refuse));
+            GameManager.Instance.ServerSetScene(GameState.CUTSCENE);
+            Fixture.Run(1);
+            Credit(100, host);
+            GameManager.Instance.ServerSetCutscene(0);
+            Assert.StartsWith("LEVEL 2 completion is held: ", Plugin.Instance.Status);
+            Assert.False(Money.TryChangeBalance(BigNumber.FromLong(-1), host, ChangeType.Normal));
+        }
+
+        [Fact]
+        public void ASmallBonusOnAHugeBankIsPaidWithoutAFault()
+        {
+            PlayerProfile host = Level2();
+            Money.SetBalance(new BigNumber(1, 16), null, ChangeType.SET_COMMAND);
+            Credit(1000, host);
+            Fixture.Run(1);
+            Assert.Single(Paid);
+            Assert.False(Plugin.Instance.BlockBet);
+            Assert.False(Fixture.Store.Load(Fixture.Key, Fixture.RunId).BonusInFlight);
+        }
+
+        [Fact]
         public void TheBonusIsFivePercentOfTheRealRiseAndStaysBelowTheMaximum()
         {
             BigNumber N(long value) => BigNumber.FromLong(value);

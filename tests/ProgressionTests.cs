@@ -142,6 +142,7 @@ namespace Level2Casino.Tests
             Directory.Move(checkpoints + ".away", checkpoints);
             Fixture.Run(25);
             Assert.True(plugin.CompletedLevel2);
+            Assert.Equal("", plugin.Status);
             Assert.Equal(new[] { 0 }, GameManager.Instance.PlayedCutscenes);
         }
     }
