@@ -1,5 +1,5 @@
 /*
- * Jobs 7 and 8: the crew cash bonus paid on new cash during Level 2 after a coin win, and bets held
+ * The crew cash bonus paid on new cash during Level 2 after a coin win, and bets held
  * while bonuses are faulted; then the cash rules, the exclusions, the queue bound and a rejected
  * payout. A Harmony patch on the bank records (or refuses) the payouts.
  */

@@ -1,5 +1,5 @@
 /*
- * Jobs 10 to 13, the casino visuals, through the loaded plugin with Level 2 active in CasinoScene:
+ * The casino visuals, through the loaded plugin with Level 2 active in CasinoScene:
  * the bonus HUD label under a challenge entry, a floor restyled and put back, the loot pools
  * swapped after a floor lookup rebuild, and Chaos Night's fresh-run help replaced on panels built
  * before and after the plugin loads. Then the branches they rest on: the HUD's fallback corner and

@@ -1,5 +1,5 @@
 /*
- * Job 2: the host's checkpoint per save and run, the fresh-run fence and the police bail chapter
+ * The host's checkpoint per save and run, the fresh-run fence and the police bail chapter
  * key; then the store, the phase policy and the run id that it rests on.
  */
 using System;

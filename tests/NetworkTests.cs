@@ -1,5 +1,5 @@
 /*
- * Job 9, crew sync: a guest's hello readies the host, and the host's snapshot shows its chapter on
+ * Crew sync: a guest's hello readies the host, and the host's snapshot shows its chapter on
  * a guest. Then the rules: versions checked at most once a second, the four- and ten-second
  * freshness, the locked session and rising sequence, invalid snapshots, bounded text and a
  * conflicting handler. Host and guest run one after the other in this process.

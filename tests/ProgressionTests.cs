@@ -1,12 +1,11 @@
 /*
- * Jobs 4 to 6: the boss win unlocking Level 2 and moving the crew to the casino, the next win
+ * The boss win unlocking Level 2 and moving the crew to the casino, the next win
  * completing it, and the notice boards in the win scene; then the holds and retries they rest on.
  */
 using System.IO;
 using System.Linq;
 using Mirror;
 using TMPro;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 

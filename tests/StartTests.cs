@@ -1,5 +1,5 @@
 /*
- * Jobs 1 and 14: the start, in front of the pin and behind it, its holds, and the teardown.
+ * The start, in front of the pin and behind it, its holds, and the teardown.
  */
 using System.Linq;
 using BepInEx;

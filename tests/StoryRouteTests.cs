@@ -1,5 +1,5 @@
 /*
- * Job 3: the story route before the first boss: a migrated save brought back with one backup, the
+ * The story route before the first boss: a migrated save brought back with one backup, the
  * endless choice hidden, fresh runs starting with endless off; then the schedule rebuild it rests on.
  */
 using System;

@@ -185,7 +185,7 @@ public sealed class SaveManager : Extensions.NetworkSingleton<SaveManager>
     }
 
     /// <summary>
-    /// Writes the current save, taken from the live managers, to <SaveDirectoryPath>/<saveName>.json.
+    /// Writes the current save, taken from the live managers, to saveName.json in SaveDirectoryPath.
     /// </summary>
     public void SaveGame()
     {
