@@ -486,7 +486,7 @@ namespace Level2Casino
                 current != null && current.isAuthenticated && time >= nextHello)
             {
                 nextHello = time + 2f;
-                NetworkClient.Send(new L2Hello { Version = "0.1.7", ChaosVersion = "0.6.4" });
+                NetworkClient.Send(new L2Hello { Version = Plugin.Version, ChaosVersion = Level2Bridge.BaseVersion });
             }
         }
 
@@ -553,7 +553,7 @@ namespace Level2Casino
         /// </summary>
         private static bool VersionsMatch(L2Hello message)
         {
-            return message.Version == "0.1.7" && message.ChaosVersion == "0.6.4";
+            return message.Version == Plugin.Version && message.ChaosVersion == Level2Bridge.BaseVersion;
         }
 
         /// <summary>
@@ -563,9 +563,9 @@ namespace Level2Casino
         /// </summary>
         private static bool ValidState(L2Snapshot state)
         {
-            return CasinoPolicy.ValidId(state.Session) && state.Sequence > 0 && state.Phase <= 3 &&
-                state.LayoutRevision == 1 && state.UnlockDay >= 0 &&
-                (state.Phase == 0 ? state.UnlockDay == 0 && !state.CoinWon : state.UnlockDay > 0) && state.Status != null && state.Status.Length <= 256;
+            return CasinoPolicy.ValidId(state.Session) && state.Sequence > 0 && state.Phase <= (byte)CasinoPhase.Completed &&
+                state.LayoutRevision == Level2FloorPlan.LayoutVersion && state.UnlockDay >= 0 &&
+                (state.Phase == (byte)CasinoPhase.Original ? state.UnlockDay == 0 && !state.CoinWon : state.UnlockDay > 0) && state.Status != null && state.Status.Length <= 256;
         }
 
         /// <summary>

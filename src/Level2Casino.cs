@@ -238,7 +238,7 @@ namespace Level2Casino
         public string SaveKey = "";
         public CasinoPhase Phase;
         public bool CoinWon, BonusInFlight;
-        public int UnlockDay, LayoutRevision = 1;
+        public int UnlockDay, LayoutRevision = Level2FloorPlan.LayoutVersion;
         public long Revision;
     }
 
@@ -257,8 +257,8 @@ namespace Level2Casino
         /// day. BonusInFlight is allowed only while Active with a coin win.
         /// </summary>
         internal static bool Valid(CasinoState s) { return s != null && s.Schema == 1 && ValidRunId(s.RunId) && s.SaveKey != null && s.SaveKey.Length == 64 &&
-            (int)s.Phase >= 0 && (int)s.Phase <= 3 && s.LayoutRevision == Level2FloorPlan.LayoutVersion && s.UnlockDay >= 0 && s.Revision >= 0 &&
-            ((int)s.Phase == 0 ? !s.CoinWon && s.UnlockDay == 0 : s.UnlockDay > 0) && (!s.BonusInFlight || (s.Phase == CasinoPhase.Active && s.CoinWon)); }
+            s.Phase >= CasinoPhase.Original && s.Phase <= CasinoPhase.Completed && s.LayoutRevision == Level2FloorPlan.LayoutVersion && s.UnlockDay >= 0 && s.Revision >= 0 &&
+            (s.Phase == CasinoPhase.Original ? !s.CoinWon && s.UnlockDay == 0 : s.UnlockDay > 0) && (!s.BonusInFlight || (s.Phase == CasinoPhase.Active && s.CoinWon)); }
         /// <summary>
         /// The phases only move forward: Original to Pending to Active to Completed. Each step
         /// refuses invalid state or the wrong starting phase, and refuses a Revision already at

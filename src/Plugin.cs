@@ -326,7 +326,7 @@ namespace Level2Casino
             {
                 Phase = (byte)(MatchingState ? state.Phase : CasinoPhase.Original),
                 CoinWon = MatchingState && state.CoinWon, UnlockDay = MatchingState ? state.UnlockDay : 0,
-                LayoutRevision = 1,
+                LayoutRevision = Level2FloorPlan.LayoutVersion,
                 Ready = ready && network != null && network.Ready && bridge.Allowed && !bonusFault,
                 Status = Status
             };
