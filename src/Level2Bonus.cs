@@ -461,7 +461,7 @@ namespace Level2Casino
                 wasServer = NetworkServer.active;
                 host = NetworkServer.localConnection;
                 peers.Clear();
-                session = System.Guid.NewGuid().ToString("N");
+                session = Guid.NewGuid().ToString("N");
                 sequence = 0;
                 nextState = 0;
             }

@@ -195,12 +195,12 @@ namespace Level2Casino
                 // Returns "" when the engine or its state is missing. An existing eight-hex run id
                 // is used as it is. Otherwise one is derived from the engine's id, random state
                 // and round together with the save seed and rules seed.
-                var natural = engine.GetValue(plugin) as Engine;
-                if (natural == null || natural.State == null) return "";
-                if (CasinoPolicy.ValidRunId(natural.State.RunId)) return natural.State.RunId;
+                var baseEngine = engine.GetValue(plugin) as Engine;
+                if (baseEngine == null || baseEngine.State == null) return "";
+                if (CasinoPolicy.ValidRunId(baseEngine.State.RunId)) return baseEngine.State.RunId;
                 var save = SaveData; var rules = readRules.Invoke(plugin, null) as Rules;
-                return save == null || rules == null ? "" : Level2StoryPolicy.ResolveRunId(natural.State.RunId, natural.State.RandomState,
-                    natural.State.Round, save.seed, rules.Seed);
+                return save == null || rules == null ? "" : Level2StoryPolicy.ResolveRunId(baseEngine.State.RunId, baseEngine.State.RandomState,
+                    baseEngine.State.Round, save.seed, rules.Seed);
             }
         }
         private static readonly FieldInfo SaveDataField = AccessTools.Field(typeof(SaveManager), "currentSaveData"), ManagerField = AccessTools.Field(typeof(GameManager), "_instance");

@@ -50,7 +50,7 @@ namespace Level2Casino {
             if (!level2Active || scene.name != "CasinoScene" || !scene.isLoaded) { if (applied || floors.Count > 0) Reset(); return; }
             // A reloaded scene has a new handle, and the old records point at destroyed objects,
             // so they are cleared before the new scene is tracked.
-            if (sceneHandle != (int)scene.handle) { Reset(); sceneHandle = (int)scene.handle; }
+            if (sceneHandle != scene.handle) { Reset(); sceneHandle = scene.handle; }
             // Uses unscaled time so scanning continues when timeScale is 0; a scan at 10.3 s sets
             // the next one for 11.3 s.
             if (Time.unscaledTime < nextScan) return; nextScan = Time.unscaledTime + 1f;

@@ -33,15 +33,15 @@ namespace Level2Casino {
         }
 
         internal static string ResolveRunId(
-            string initialized,
+            string existingRunId,
             uint randomState,
             int round,
             int worldSeed,
             int directorSeed) {
             // A valid existing id is kept, and any other non-empty id, or a nonzero random state
             // or round, yields an empty string; only an untouched run gets a derived id.
-            if (CasinoPolicy.ValidRunId(initialized)) return initialized;
-            if (!string.IsNullOrEmpty(initialized) || randomState != 0u || round != 0)
+            if (CasinoPolicy.ValidRunId(existingRunId)) return existingRunId;
+            if (!string.IsNullOrEmpty(existingRunId) || randomState != 0u || round != 0)
                 return "";
             // The director seed is used, or the world seed when the director seed is zero; the
             // seed is XORed with a fixed constant, a result of zero is replaced by a fixed nonzero

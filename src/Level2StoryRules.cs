@@ -149,7 +149,7 @@ namespace Level2Casino
                 // A timestamp plus a random GUID keeps names unique, and File.Copy with overwrite
                 // off throws rather than replacing a file.
                 string copy = Path.Combine(backups, data.saveName + "-before-story-route-"
-                    + DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff") + "-" + System.Guid.NewGuid().ToString("N") + ".json");
+                    + DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff") + "-" + Guid.NewGuid().ToString("N") + ".json");
                 File.Copy(source, copy, false);
                 // Reads both files back and throws if the copy differs from the source.
                 if (File.ReadAllText(source) != File.ReadAllText(copy)) throw new IOException("Story-route backup readback failed.");
