@@ -64,14 +64,14 @@ namespace Level2Casino
             // Active or completed wins over everything, and the unlocked outcome text appears only
             // while unlocked and not yet active. If neither applies, each board falls back to its
             // own option's pitch.
-            bool completed = owner.ActiveLevel2 || owner.CompletedLevel2;
+            bool bossCompleted = owner.ActiveLevel2 || owner.CompletedLevel2;
             string revealed = owner.Level2Unlocked && !owner.ActiveLevel2
                 ? owner.CoinWon
                     ? "LEVEL 2 CASINO UNLOCKED\nCOIN FLIP WON\n+5% CREW CASH BONUS\nACTIVE THROUGHOUT LEVEL 2"
                     : "LEVEL 2 CASINO UNLOCKED\nDEBT PAID\nSTANDARD CREW CASH\nCONTINUE TO LEVEL 2" : null;
-            Set(coinText, completed ? "LEVEL 2 CASINO\nFIRST BOSS COMPLETED\nENDLESS PLAY UNLOCKED\nCONTINUE WITH YOUR CREW" : revealed ??
+            Set(coinText, bossCompleted ? "LEVEL 2 CASINO\nFIRST BOSS COMPLETED\nENDLESS PLAY UNLOCKED\nCONTINUE WITH YOUR CREW" : revealed ??
                 "LEVEL 2 CASINO\nWIN THE COIN FLIP\n+5% ON NEW CREW CASH\nTHROUGHOUT LEVEL 2");
-            Set(debtText, completed ? "LEVEL 2 CASINO\nFIRST BOSS COMPLETED\nENDLESS PLAY UNLOCKED\nCONTINUE WITH YOUR CREW" : revealed ??
+            Set(debtText, bossCompleted ? "LEVEL 2 CASINO\nFIRST BOSS COMPLETED\nENDLESS PLAY UNLOCKED\nCONTINUE WITH YOUR CREW" : revealed ??
                 "LEVEL 2 CASINO\nPAY YOUR DEBT TO ADVANCE\nSTANDARD CREW CASH\nNO COIN FLIP BONUS");
         }
         /// <summary>

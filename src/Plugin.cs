@@ -90,22 +90,22 @@ namespace Level2Casino
         /// The host reads its own checkpoint, which must match the bridge's current save and run. A
         /// guest reads the host's snapshot and reports false until one has arrived.
         /// </summary>
-        internal bool ActiveLevel2 => ready && (Mirror.NetworkServer.active
+        internal bool ActiveLevel2 => ready && (NetworkServer.active
             ? MatchingState && state.Phase == CasinoPhase.Active
             : network != null && network.HasSnapshot && guest.Phase == (byte)CasinoPhase.Active);
         /// <summary>
         /// Covers both Pending and Active, so it stays true from the boss win through Level 2 play.
         /// </summary>
-        internal bool Level2Unlocked => ready && (Mirror.NetworkServer.active
+        internal bool Level2Unlocked => ready && (NetworkServer.active
             ? MatchingState && (state.Phase == CasinoPhase.Pending || state.Phase == CasinoPhase.Active)
             : network != null && network.HasSnapshot && (guest.Phase == (byte)CasinoPhase.Pending || guest.Phase == (byte)CasinoPhase.Active));
-        internal bool CompletedLevel2 => ready && (Mirror.NetworkServer.active
+        internal bool CompletedLevel2 => ready && (NetworkServer.active
             ? MatchingState && state.Phase == CasinoPhase.Completed
             : network != null && network.HasSnapshot && guest.Phase == (byte)CasinoPhase.Completed);
         /// <summary>
         /// Unlike the phase properties above, this does not require ready.
         /// </summary>
-        internal bool CoinWon => Mirror.NetworkServer.active
+        internal bool CoinWon => NetworkServer.active
             ? MatchingState && state.CoinWon
             : network != null && network.HasSnapshot && guest.CoinWon;
         /// <summary>
@@ -116,7 +116,7 @@ namespace Level2Casino
         internal bool HasStoryState => ready && MatchingState;
         internal string StoryIdentity => MatchingState ? state.SaveKey + ":" + state.RunId : "";
         public string PoliceBailChapterKey => Level2ChapterIdentity.Key(
-            state, ready && Mirror.NetworkServer.active && MatchingState);
+            state, ready && NetworkServer.active && MatchingState);
 
         /// <summary>
         /// Example: with PreparingLevel2Schedule set and a saved Pending phase, story rules see
@@ -131,13 +131,13 @@ namespace Level2Casino
         /// A host-only gate on writing phase changes: the network must be ready, the bridge must
         /// allow it, and no scene may be loading.
         /// </summary>
-        internal bool CanUnlockLevel2 => ready && Mirror.NetworkServer.active && MatchingState
-            && network.Ready && bridge.Allowed && !Mirror.NetworkServer.isLoadingScene;
+        internal bool CanUnlockLevel2 => ready && NetworkServer.active && MatchingState
+            && network.Ready && bridge.Allowed && !NetworkServer.isLoadingScene;
         /// <summary>
         /// The host also needs no payment in flight; a guest relies on the Ready flag the host
         /// reports.
         /// </summary>
-        internal bool BonusReady => ActiveLevel2 && CoinWon && !bonusFault && (Mirror.NetworkServer.active
+        internal bool BonusReady => ActiveLevel2 && CoinWon && !bonusFault && (NetworkServer.active
             ? (CanUnlockLevel2 && !state.BonusInFlight)
             : (network.Ready && guest.Ready));
         internal string Status => string.IsNullOrEmpty(hold)
@@ -193,14 +193,14 @@ namespace Level2Casino
             {
                 // When the host role is lost, the checkpoint, queued bonuses and fault are
                 // dropped, so hosting again reloads from the store.
-                if (wasHost && !Mirror.NetworkServer.active)
+                if (wasHost && !NetworkServer.active)
                 {
                     state = null; credits.Clear(); bonusFault = false; hold = "";
                 }
-                wasHost = Mirror.NetworkServer.active;
+                wasHost = NetworkServer.active;
                 // Checkpoint lookups run at most every quarter second of unscaled time, so they
                 // continue while the game is paused.
-                if (Mirror.NetworkServer.active && Time.unscaledTime >= nextStateCheck)
+                if (NetworkServer.active && Time.unscaledTime >= nextStateCheck)
                 {
                     nextStateCheck = Time.unscaledTime + 0.25f;
                     EnsureState();
@@ -220,7 +220,7 @@ namespace Level2Casino
         /// </summary>
         internal void ReconcileStoryRules()
         {
-            if (!ready || !Mirror.NetworkServer.active || story == null) return;
+            if (!ready || !NetworkServer.active || story == null) return;
             EnsureState();
             story.Tick();
         }
@@ -313,7 +313,7 @@ namespace Level2Casino
             if (value.Length > 240) value = value.Substring(0, 240);
             if (hold == value) return;
             hold = value; Logger.LogWarning(hold);
-            if (network != null && Mirror.NetworkServer.active) network.Broadcast();
+            if (network != null && NetworkServer.active) network.Broadcast();
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Level2Casino
         /// </summary>
         internal void ObserveCredit(BigNumber amount, PlayerProfile actor, ChangeType kind, BigNumber before, MoneyManager money)
         {
-            if (!Mirror.NetworkServer.active || !ActiveLevel2 || !CoinWon || bonusFault || money == null
+            if (!NetworkServer.active || !ActiveLevel2 || !CoinWon || bonusFault || money == null
                 || !CasinoPolicy.EligibleCredit(ActiveLevel2, CoinWon, RestoreDepth > 0, PayingBonus, true, (int)kind, amount.Mantissa)) return;
 
             BigNumber bonus = Level2CashMath.Bonus(amount, before, money.balance);
@@ -374,7 +374,7 @@ namespace Level2Casino
         /// </summary>
         private void FlushCredits()
         {
-            if (!Mirror.NetworkServer.active || credits.Count == 0 || !ActiveLevel2 || !CoinWon || bonusFault
+            if (!NetworkServer.active || credits.Count == 0 || !ActiveLevel2 || !CoinWon || bonusFault
                 || RestoreDepth > 0 || state.BonusInFlight) return;
             MoneyManager money = Extensions.NetworkSingleton<MoneyManager>.Instance;
             if (money == null) return;
@@ -425,7 +425,7 @@ namespace Level2Casino
         /// </summary>
         private static PlayerProfile FindActor(ulong id)
         {
-            foreach (NetworkConnectionToClient connection in Mirror.NetworkServer.connections.Values)
+            foreach (NetworkConnectionToClient connection in NetworkServer.connections.Values)
             {
                 if (connection == null || connection.identity == null) continue;
                 PlayerProfile profile = connection.identity.GetComponent<PlayerProfile>();
@@ -444,7 +444,7 @@ namespace Level2Casino
         /// Passes FlushCredits along with an error callback that latches the fault and sets a hold
         /// message.
         /// </summary>
-        internal void FlushBeforeSave() { if (Mirror.NetworkServer.active) Level2SaveSettlement.Run(FlushCredits, error =>
+        internal void FlushBeforeSave() { if (NetworkServer.active) Level2SaveSettlement.Run(FlushCredits, error =>
         {
             bonusFault = true;
             Hold("LEVEL 2 bonus payment is held: " + error.GetBaseException().Message);
@@ -455,7 +455,7 @@ namespace Level2Casino
         /// </summary>
         internal void FreshRun()
         {
-            if (!Mirror.NetworkServer.active || store == null || bridge == null) return;
+            if (!NetworkServer.active || store == null || bridge == null) return;
             PreparingLevel2Schedule = false;
             if (progression != null) progression.ResetForFreshRun();
             credits.Clear();
